@@ -1,4 +1,3 @@
-using RenlaRio.Properties;
 using RenlaRio.Utils;
 using RenlaRio.Utils.Logging;
 using System.Windows;
