@@ -15,6 +15,7 @@ namespace BravoLin.Tests
         {
             Directory.CreateDirectory(AppData);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(AppData, true); } catch (IOException) { } };
         }
 

@@ -98,5 +98,19 @@ namespace BravoLin.Properties {
                 this["OutboxEndpointUrl"] = value;
             }
         }
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://usbsync-cloud.example/api/usb-sync/")]
+        public string ApiBaseUrl
+        {
+            get
+            {
+                return ((string)(this["ApiBaseUrl"]));
+            }
+            set
+            {
+                this["ApiBaseUrl"] = value;
+            }
+        }
     }
 }

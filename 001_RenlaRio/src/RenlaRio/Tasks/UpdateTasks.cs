@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using RenlaRio.Models;
 using RenlaRio.Utils.Logging;
 using RenlaRio.Utils.WebClient.Objects;
 using RenlaRio.ViewModels;
@@ -397,7 +396,7 @@ namespace RenlaRio.Tasks
 			UpdateErrors e = UpdateErrors.E_UNKNOW;
 			switch (audio_check_result)
 			{
-				case ValidateTasks.AudiosValidationResult.E_STRUCTURE_OK:
+				case ValidateTasks.AudiosValidationResult.CORRECT:
 					Log.Logger.Information("[UpdateAudios] Validación correcta. Actualizando carpetas de audio...");
 					if (WaitForDirectory(audioFolderPath + "_aux", 3000))
 					{

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using RenlaRio.Models;
 using RenlaRio.Utils.Logging;
 using RenlaRio.Utils.WebClient.Objects;
 using Serilog;

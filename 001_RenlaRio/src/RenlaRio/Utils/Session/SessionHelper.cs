@@ -3,7 +3,6 @@ using RenlaRio.Utils.Logging;
 using BravoLin.Properties;
 using Serilog;
 using System;
-using System.Security.Cryptography;
 using static RenlaRio.Tasks.Globals;
 
 namespace RenlaRio.Utils.Session

@@ -1,0 +1,10 @@
+namespace RenlaRio.Utils.WebClient.Objects
+{
+    public enum UpdateRequiredResult
+    {
+        Failed,
+        ConfigUpdate,
+        SoftwareUpdate,
+        ConnectError
+    }
+}
