@@ -3,20 +3,15 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using RenlaRio.Utils.Buttons;
 using RenlaRio.Utils.Session;
-using RenlaRio.Utils.WebClient.Interfaces;
 using RenlaRio.ViewModels;
-using RenlaRio.Utils.ExtensionMethods;
 using RenlaRio.Utils.WebClient;
 using RenlaRio.Utils.Objects;
 using RenlaRio.Utils.Logging;
 using RenlaRio.Utils.WebClient.Objects;
-using RenlaRio.Utils.WebClient.Objects.Response;
 using RenlaRio.Views.Dialogs;
 using MaterialDesignThemes.Wpf;
 using RenlaRio.Tasks;
-using RenlaRio.Utils.PacOS;
 using RenlaRio.Utils;
 using BravoLin.Utils.WebClient.Objects.Response;
 using Properties = BravoLin.Properties;
@@ -258,6 +253,7 @@ namespace RenlaRio
         private async Task ShowUpdateDialog()
         {
             var dialog = new RenlaRio.Views.Dialogs.UpdateDialog();
+            dialog.DownloadLink.NavigateUri = new Uri(download_link);
             await DialogHostEx.ShowDialog(UpdateVersion, dialog, ClosingEventHandler);
         }
 
