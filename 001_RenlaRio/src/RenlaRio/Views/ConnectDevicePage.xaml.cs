@@ -2,7 +2,6 @@ using MaterialDesignThemes.Wpf;
 using RenlaRio.Tasks;
 using BravoLin.Properties;
 using BravoLin.Utils;
-using BravoLin.Utils.USBDeviceManagement;
 using Serilog;
 using System;
 using System.IO;

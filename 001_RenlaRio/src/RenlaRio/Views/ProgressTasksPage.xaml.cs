@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using RenlaRio.Tasks;
 using RenlaRio.ViewModels;
-using WpfAnimatedGif;
 using System.Collections.ObjectModel;
 using System;
 using System.Collections.Generic;
@@ -1107,7 +1106,7 @@ namespace RenlaRio.Views
             Log.AddInfo(
                 $"[AUDIO_LOCAL_CHECK] sn={Globals.CurrentDeviceSN} result={localAudioValidation}");
 
-            if (localAudioValidation == ValidateTasks.AudiosValidationResult.E_OK)
+            if (localAudioValidation == ValidateTasks.AudiosValidationResult.CORRECT)
             {
                 // The local audio is valid, so the server flag alone decides; when it is set the
                 // download still goes ahead.

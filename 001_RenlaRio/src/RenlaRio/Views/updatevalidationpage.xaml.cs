@@ -19,7 +19,6 @@ using System.Runtime.InteropServices;
 using System.Management;
 using RenlaRio.ViewModels;
 using MaterialDesignThemes.Wpf;
-using WpfAnimatedGif;
 using System.Security.Principal;
 using BravoLin.Utils;
 using System.Windows.Automation;
