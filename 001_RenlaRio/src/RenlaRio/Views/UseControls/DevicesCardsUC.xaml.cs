@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Navigation;
 
 namespace RenlaRio.Views.UseControls
 {
@@ -22,6 +23,15 @@ namespace RenlaRio.Views.UseControls
         {
             DevicesListUC.SelectDevice(sender);
             Sync?.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// Opens the Wi-Fi setup of the device that the clicked button carries.
+        /// </summary>
+        private void OnWifiDetails(object sender, RoutedEventArgs e)
+        {
+            DevicesListUC.SelectDevice(sender);
+            NavigationService.GetNavigationService(this).Navigate(new BravoLin.Views.WifiConfig());
         }
     }
 }

@@ -2,6 +2,7 @@ using RenlaRio.Tasks;
 using RenlaRio.Utils.WebClient.Objects;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Navigation;
 
 namespace RenlaRio.Views.UseControls
 {
@@ -34,6 +35,15 @@ namespace RenlaRio.Views.UseControls
         {
             SelectDevice(sender);
             Sync?.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// Opens the Wi-Fi setup of the device that the clicked button carries.
+        /// </summary>
+        private void OnWifiDetails(object sender, RoutedEventArgs e)
+        {
+            SelectDevice(sender);
+            NavigationService.GetNavigationService(this).Navigate(new BravoLin.Views.WifiConfig());
         }
     }
 }
