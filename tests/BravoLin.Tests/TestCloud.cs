@@ -98,6 +98,16 @@ namespace BravoLin.Tests
             File.WriteAllBytes(Path.Combine(DataFolder, "devices", serial, name), data);
         }
 
+        /// <summary>
+        /// A folder inside the data folder that stands for the device's drive, set as the page
+        /// sets it after finding the drive.
+        /// </summary>
+        internal string NewDrive()
+        {
+            Globals.TorvaniaDrive = Directory.CreateDirectory(Path.Combine(DataFolder, "drive")).FullName;
+            return Globals.TorvaniaDrive;
+        }
+
         internal async Task LogIn()
         {
             Assert.True((await Globals.Client.TryLoginAsync("tech", "pw")).Succeeded);
