@@ -97,7 +97,7 @@ namespace CloudStandIn
             {
                 reply = Reply.Status(400);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
             {
                 reply = Reply.Status(400);
             }
@@ -225,10 +225,11 @@ namespace CloudStandIn
                 return Reply.Status(404);
             if (usbSync)
                 return Reply.Json(version);
+            var number = Version.Parse((string)version["version"]);
             return Reply.Json(new JObject
             {
-                ["VersionMajor"] = int.Parse((string)version["version_major"]),
-                ["VersionMinor"] = int.Parse((string)version["version_minor"]),
+                ["VersionMajor"] = number.Major,
+                ["VersionMinor"] = number.Minor,
                 ["ReleaseNotes"] = version["release_notes"]
             });
         }
