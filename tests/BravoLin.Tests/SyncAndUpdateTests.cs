@@ -101,6 +101,10 @@ namespace BravoLin.Tests
             _cloud.WriteDeviceFile(TestCloud.Serial, "R100.cfg", Encoding.ASCII.GetBytes("new configuration"));
             _cloud.WriteDeviceFile(TestCloud.Serial, "firmware.srec", Encoding.ASCII.GetBytes("S0 firmware"));
 
+            var capabilities = await Globals.Client.TryGetSyncCapabilitiesAsync(TestCloud.Serial);
+            Assert.True(capabilities.can_sync_software && capabilities.can_sync_configuration);
+            Assert.False(capabilities.can_sync_audio);
+
             Assert.Equal(UpdateTasks.UpdateErrors.E_OK, await UpdateTasks.CheckPendingUpdates());
             Assert.Equal("0213", Globals.PendingUpdates.update_soft.Version);
             Assert.Equal(new[] { "ENG", "ESP" }, Globals.PendingUpdates.AudioS.AudiosOpts.AudiosList);
@@ -117,11 +121,12 @@ namespace BravoLin.Tests
         }
 
         [Fact]
-        public async Task CheckPendingUpdatesReportsAConnectionErrorForAnUnknownDevice()
+        public async Task AnUnknownDeviceHasNoCapabilitiesAndItsUpdateCheckFails()
         {
             await _cloud.LogIn();
             Globals.CurrentDeviceSN = "R100UNKNOWN";
 
+            Assert.Null(await Globals.Client.TryGetSyncCapabilitiesAsync(Globals.CurrentDeviceSN));
             Assert.Equal(UpdateTasks.UpdateErrors.E_CONNECT, await UpdateTasks.CheckPendingUpdates());
             Assert.Equal(-1, Globals.PendingUpdates.Succes);
         }

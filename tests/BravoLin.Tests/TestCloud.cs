@@ -44,6 +44,7 @@ namespace BravoLin.Tests
                     group = new { id = "g1", name = "North" }, program = new { id = "p1", name = "Schools" },
                     updates_status = new { has_new_audio = false, has_new_cfg = true, has_new_soft = true },
                     soft_version = "0209", unlock_key = "5A3F9C", unlock_allowed = true,
+                    sync_capabilities = new { is_emt_program = false, can_sync_configuration = true, can_sync_software = true, can_sync_audio = false },
                     pending_updates = new
                     {
                         Succes = 1,
