@@ -101,6 +101,10 @@ namespace CloudStandIn
             {
                 reply = Reply.Status(400);
             }
+            catch (Exception)
+            {
+                reply = Reply.Status(500);
+            }
             try
             {
                 context.Response.StatusCode = reply.StatusCode;
