@@ -312,9 +312,7 @@ namespace CloudStandIn
             string serial = (string)request["serial"];
             if (Device(serial) == null)
                 return Reply.Status(404);
-            byte[] cfg = Convert.FromBase64String((string)request["data"] ?? "");
-            string expected = DevicePath(serial, "USB.cfg");
-            return Reply.Text(File.Exists(expected) && File.ReadAllBytes(expected).SequenceEqual(cfg) ? "true" : "false");
+            return Reply.Text(SameAsExpectedConfig(serial, request) == true ? "true" : "false");
         }
 
         private Reply UpdateStatus(JObject request)
@@ -389,17 +387,28 @@ namespace CloudStandIn
             var device = Device(serial);
             if (device == null)
                 return Reply.Status(404);
-            byte[] cfg = Convert.FromBase64String((string)request["data"] ?? "");
-            string expected = DevicePath(serial, "USB.cfg");
             var check = device["wifi_check"] as JObject ?? new JObject();
             return Reply.Json(new JObject
             {
                 ["sn"] = serial,
-                ["updateCFG"] = File.Exists(expected) && !File.ReadAllBytes(expected).SequenceEqual(cfg),
+                ["updateCFG"] = SameAsExpectedConfig(serial, request) == false,
                 ["hasWifi"] = check["hasWifi"] ?? false,
                 ["priority"] = check["priority"] ?? 0,
                 ["status"] = check["status"] ?? 0
             });
+        }
+
+        /// <summary>
+        /// Whether the posted USB.cfg equals devices/serial/USB.cfg; null when there is no
+        /// expected file.
+        /// </summary>
+        private bool? SameAsExpectedConfig(string serial, JObject request)
+        {
+            byte[] cfg = Convert.FromBase64String((string)request["data"] ?? "");
+            string expected = DevicePath(serial, "USB.cfg");
+            if (!File.Exists(expected))
+                return null;
+            return File.ReadAllBytes(expected).SequenceEqual(cfg);
         }
 
         private IEnumerable<FileInfo> Episodes()

@@ -67,10 +67,11 @@ namespace BravoLin.Utils.Outbox
 
         private async Task UploadPassAsync()
         {
+            string sendingFolder = OutboxWriter.Folder(OutboxWriter.Sending);
             foreach (string file in Directory.GetFiles(OutboxWriter.Folder(OutboxWriter.Pending), "*.json").OrderBy(f => f))
             {
                 string name = Path.GetFileName(file);
-                string sending = Path.Combine(OutboxWriter.Folder(OutboxWriter.Sending), name);
+                string sending = Path.Combine(sendingFolder, name);
                 File.Move(file, sending);
                 string body = File.ReadAllText(sending);
 
