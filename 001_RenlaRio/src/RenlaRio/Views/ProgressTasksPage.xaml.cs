@@ -356,6 +356,8 @@ namespace RenlaRio.Views
             Globals.CurrentSyncEndedAt = null;
             Globals.PendingUpdates = null;
             Globals.CurrentSyncCapabilities = null;
+            Globals.currentMonthTestSize = 0;
+            Globals.currentMonthTestSize_afterTest = -1;
             string currentDeviceFw = null;
 
             Log.AddInfo(
@@ -1232,9 +1234,9 @@ namespace RenlaRio.Views
 
         private void ReplaySyncClick(object sender, RoutedEventArgs e)
         {
-            // The dialog host is hidden directly on the control before the retry starts.
-            this.SyncStatusDialogHost.Visibility = Visibility.Hidden;
-            this.SyncStatusDialogHost.IsOpen = false;
+            // The dialog host is hidden through the view-model, so its bindings stay in place.
+            msg_status.IsSyncStatusVisible = Visibility.Hidden;
+            msg_status.IsSyncStatusOpen = false;
 
             this.Retry(sender, e);
         }
