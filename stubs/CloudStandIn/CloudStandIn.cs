@@ -372,14 +372,15 @@ namespace CloudStandIn
                 return Reply.Status(404);
             if (request["ssid"] == null)
                 return Reply.Status(400);
-            device["last_wifi_synchronization"] = DateTime.Now;
+            device["last_wifi_synchronization"] = DateTime.UtcNow;
             device["comms"] = new JObject { ["wifi"] = new JObject { ["ssid"] = request["ssid"], ["is_waitting"] = false } };
             return Reply.Json(new JObject { ["success"] = 1 });
         }
 
         /// <summary>
-        /// updateCFG is true when the posted USB.cfg differs from the expected one; the Wi-Fi
-        /// fields come from the device's wifi_check data.
+        /// updateCFG is true when the device's configuration is up to date: the posted USB.cfg
+        /// equals the expected one, or no expected file is held. The Wi-Fi fields come from the
+        /// device's wifi_check data.
         /// </summary>
         private Reply CheckCfg(JObject request)
         {
@@ -391,7 +392,7 @@ namespace CloudStandIn
             return Reply.Json(new JObject
             {
                 ["sn"] = serial,
-                ["updateCFG"] = SameAsExpectedConfig(serial, request) == false,
+                ["updateCFG"] = SameAsExpectedConfig(serial, request) != false,
                 ["hasWifi"] = check["hasWifi"] ?? false,
                 ["priority"] = check["priority"] ?? 0,
                 ["status"] = check["status"] ?? 0

@@ -45,12 +45,12 @@ namespace BravoLin.Tests
 
             Assert.Equal(TestCloud.Serial, response.sn);
             Assert.Equal(1, response.Status);
-            Assert.True(response.updateCFG);
+            Assert.False(response.updateCFG);
             Assert.True(response.HasWifi);
             Assert.Equal(2, response.Priority);
 
             File.WriteAllText(Path.Combine(drive, "USB.cfg"), "expected");
-            Assert.False((await Globals.Client.TryCheckDeviceCFG(File.ReadAllBytes(Path.Combine(drive, "USB.cfg")), TestCloud.Serial)).updateCFG);
+            Assert.True((await Globals.Client.TryCheckDeviceCFG(File.ReadAllBytes(Path.Combine(drive, "USB.cfg")), TestCloud.Serial)).updateCFG);
         }
     }
 }
