@@ -340,7 +340,7 @@ namespace BravoLin.Views
             {
                 Console.WriteLine(wifiInterface.strInterfaceDescription + "----------");
 
-                if (scanner.ListAvailableNetWorks(out networks, wifiInterface.InterfaceGuid) == 0 && networks != null)
+                if (scanner.ListAvailableNetWorks(out WifiNetworks.WLAN_AVAILABLE_NETWORK[] found, wifiInterface.InterfaceGuid) == 0 && found != null)
                 {
                     List<string> filtro = new List<string>();
                     filtro.Add("WPA Enterprise");
@@ -349,16 +349,17 @@ namespace BravoLin.Views
                     filtro.Add("WPA2 PSK");
 
                     // Only WPA/WPA2 PSK and Enterprise networks are kept. Duplicates by SSID
-                    // collapse to the first entry in scan order. SSIDs collect across all
-                    // interfaces, while networks holds the result of the last interface listed.
-                    networks = networks
+                    // collapse to the first entry in scan order. SSIDs and networks collect
+                    // across all interfaces in the same order.
+                    found = found
                         .Where(item => filtro.Contains(Constants.GetAuthAlg(item.dot11DefaultAuthAlgorithm)))
                         .ToArray()                      // mantener determinismo para GroupBy
                         .GroupBy(x => x.dot11Ssid.ucSSID)
                         .Select(group => group.First())   // opcional: elegir el "primero"
                         .ToArray();                     // o .ToList()
 
-                    foreach (WifiNetworks.WLAN_AVAILABLE_NETWORK network in networks)
+                    networks = networks.Concat(found).ToArray();
+                    foreach (WifiNetworks.WLAN_AVAILABLE_NETWORK network in found)
                     {
                         WifiNetworks.WLAN_AVAILABLE_NETWORK currentNetwork = network;
 
@@ -427,7 +428,6 @@ namespace BravoLin.Views
 
                                 
                 string filePath = openFileDialog.FileName;
-                Selected_client_router_CA_FilePath = filePath;
 
                 FileAnalyzer auxCertAnalyzer = new FileAnalyzer();
                 // The CA file is rejected when it is text. The client certificate below is
@@ -439,6 +439,7 @@ namespace BravoLin.Views
                   
                 }
 
+                Selected_client_router_CA_FilePath = filePath;
                 string[] pathParts = filePath.Split('\\');
 
                 Console.WriteLine(pathParts);
@@ -458,7 +459,6 @@ namespace BravoLin.Views
 
                 
                 string filePath = openFileDialog.FileName;
-                Selected_client_router_FilePath = filePath;
 
                 FileAnalyzer auxCertAnalyzer = new FileAnalyzer();
                 // The client certificate must be a text file. This is the reverse of the CA and
@@ -470,6 +470,7 @@ namespace BravoLin.Views
 
                 }
 
+                Selected_client_router_FilePath = filePath;
                 string[] pathParts = filePath.Split('\\');
 
                 Console.WriteLine(pathParts);
@@ -488,7 +489,6 @@ namespace BravoLin.Views
             {
 
                 string filePath = openFileDialog.FileName;
-                Selected_PEAP_certificate_FilePath = filePath;
 
                 FileAnalyzer auxCertAnalyzer = new FileAnalyzer();
                 // The PEAP CA file, like the EAP-TLS CA, is rejected when it is text.
@@ -499,6 +499,7 @@ namespace BravoLin.Views
 
                 }
 
+                Selected_PEAP_certificate_FilePath = filePath;
                 string[] pathParts = filePath.Split('\\');
 
                 Console.WriteLine(pathParts);
@@ -566,15 +567,15 @@ namespace BravoLin.Views
             {
                 string sec = WifiLibNet.Constants.GetAuthAlg(networks[availableWifiComboBox.SelectedIndex].dot11DefaultAuthAlgorithm);
 
-                // Scanned WEP maps to item 0, WPA2 Enterprise to item 2, and every other algorithm
-                // to item 1, matching the securityComboBox item order.
+                // Scanned WEP maps to item 0, WPA and WPA2 Enterprise to item 2, and every other
+                // algorithm to item 1, matching the securityComboBox item order.
                 int selectorIndex = 1; //por defecto WPA/WPA2
                 if (sec == "WEP")
                 {
                     selectorIndex = 0;
 
                 }
-                else if (sec == "WPA2 Enterprise")
+                else if (sec == "WPA Enterprise" || sec == "WPA2 Enterprise")
                 {
                     selectorIndex = 2;
                 }
@@ -1417,7 +1418,7 @@ namespace BravoLin.Views
             //reset systems
 
             if (AutomaticIp.IsChecked != true)
-                AutomaticIp.IsChecked = false;
+                AutomaticIp.IsChecked = true;
 
             // Clear the surce bindings of static IP.
             staticIP.Text = "";
