@@ -263,10 +263,15 @@ namespace MaterialDesignThemes.Wpf
         public static void SetHint(DependencyObject element, object value) { element.SetValue(HintProperty, value); }
     }
 
+    /// <summary>
+    /// While IsIndicatorVisible is true the wait cursor is shown; a disabled button takes no
+    /// cursor of its own, so it is set for the whole application.
+    /// </summary>
     public static class ButtonProgressAssist
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.RegisterAttached("Value", typeof(double), typeof(ButtonProgressAssist));
-        public static readonly DependencyProperty IsIndicatorVisibleProperty = DependencyProperty.RegisterAttached("IsIndicatorVisible", typeof(bool), typeof(ButtonProgressAssist));
+        public static readonly DependencyProperty IsIndicatorVisibleProperty = DependencyProperty.RegisterAttached("IsIndicatorVisible", typeof(bool), typeof(ButtonProgressAssist),
+            new PropertyMetadata(false, (d, e) => Mouse.OverrideCursor = (bool)e.NewValue ? Cursors.Wait : null));
         public static readonly DependencyProperty IsIndeterminateProperty = DependencyProperty.RegisterAttached("IsIndeterminate", typeof(bool), typeof(ButtonProgressAssist));
 
         public static double GetValue(DependencyObject element) { return (double)element.GetValue(ValueProperty); }
