@@ -75,7 +75,7 @@ namespace BravoLin.Tests
                 Assert.Equal(new DateTime(2010, 1, 1), waiting.last_wifi_synchronization);
                 Assert.True(waiting.comms.wifi.is_waitting);
 
-                var before = DateTime.Now.AddSeconds(-1);
+                var before = DateTime.UtcNow.AddSeconds(-1);
                 using (var device = new HttpClient())
                 {
                     var report = await device.PostAsync(cloud.BaseUrl + "device-report/wifi/" + TestCloud.Serial,
