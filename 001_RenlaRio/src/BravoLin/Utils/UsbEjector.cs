@@ -47,7 +47,8 @@ namespace BravoLin.Utils
         [DllImport("cfgmgr32.dll")]
         private static extern int CM_Get_Parent(out uint pdnDevInst, uint dnDevInst, int ulFlags);
 
-        [DllImport("cfgmgr32.dll")]
+        // cfgmgr32 has no ancestor lookup: the node above is the parent's parent.
+        [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Parent")]
         private static extern int CM_Get_Ancestor(out uint pdnDevInst, uint dnDevInst, int ulFlags);
 
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
@@ -59,7 +60,7 @@ namespace BravoLin.Utils
             try
             {
                 // 1) Buscar unidad por etiqueta de volumen
-                DriveInfo drive = DriveInfo.GetDrives().FirstOrDefault(d => d.DriveType == DriveType.Removable && string.Equals(d.VolumeLabel, TORVANIA_VOLUME_LABEL, StringComparison.OrdinalIgnoreCase));
+                DriveInfo drive = DriveInfo.GetDrives().FirstOrDefault(d => d.DriveType == DriveType.Removable && d.IsReady && string.Equals(d.VolumeLabel, TORVANIA_VOLUME_LABEL, StringComparison.OrdinalIgnoreCase));
 
                 // Only the first removable drive whose label matches, ignoring case, is used.
                 if (drive == null)

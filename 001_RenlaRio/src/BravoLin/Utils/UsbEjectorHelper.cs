@@ -55,7 +55,8 @@ namespace BravoLin.Utils
         [DllImport("cfgmgr32.dll")]
         private static extern int CM_Get_Parent(out uint pdnDevInst, uint dnDevInst, int ulFlags);
 
-        [DllImport("cfgmgr32.dll")]
+        // cfgmgr32 has no ancestor lookup: the node above is the parent's parent.
+        [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Parent")]
         private static extern int CM_Get_Ancestor(out uint pdnDevInst, uint dnDevInst, int ulFlags);
 
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
