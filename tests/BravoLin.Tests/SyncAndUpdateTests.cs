@@ -77,6 +77,7 @@ namespace BravoLin.Tests
             File.WriteAllText(Path.Combine(tests, $"R100_{sn}_{month}.TXT"), "this month");
             File.WriteAllText(Path.Combine(tests, $"R100_{sn}_13.TXT"), "no such month");
             File.WriteAllText(Path.Combine(tests, $"R100_99999_{month}.TXT"), "other device");
+            Globals.currentMonthTestSize = 0;
 
             Assert.Equal(UploadTestTasks.TestErrors.E_OK, await UploadTestTasks.UploadTests(true));
             Assert.Equal("this month", Uploaded("tests"));
@@ -162,6 +163,16 @@ namespace BravoLin.Tests
 
             Directory.Delete(Path.Combine(_drive, "AUDIO", "lang2"), true);
             Assert.Equal(ValidateTasks.AudiosValidationResult.ERR_NOT_ALL_AUDIOS, await ValidateTasks.CheckAudios("\\AUDIO"));
+
+            // The update check counts each of lang1..langN against NumAudios and keeps the first failure.
+            Directory.Delete(Path.Combine(_drive, "AUDIO"), true);
+            Globals.PendingUpdates.AudioS.NumAudios = 3;
+            WriteAudios("AUDIO", 2, 3);
+            Assert.Equal(ValidateUpdateTasks.ValidateErrors.E_OK, await ValidateUpdateTasks.CheckAudio());
+            File.Delete(Path.Combine(_drive, "AUDIO", "lang2", "aud_03.wav"));
+            Assert.Equal(ValidateUpdateTasks.ValidateErrors.E_WRONG_NUMBER_FILES, await ValidateUpdateTasks.CheckAudio());
+            File.Move(Path.Combine(_drive, "AUDIO", "lang1", "aud_03.wav"), Path.Combine(_drive, "AUDIO", "lang2", "aud_03.wav"));
+            Assert.Equal(ValidateUpdateTasks.ValidateErrors.E_WRONG_NUMBER_FILES, await ValidateUpdateTasks.CheckAudio());
         }
 
         [Fact]
@@ -180,7 +191,7 @@ namespace BravoLin.Tests
             File.Delete(Path.Combine(_drive, "firmware.srec"));
             File.Delete(Path.Combine(_drive, "R100.cfg"));
             Assert.Equal(ValidateTasks.ValidationErrors.E_SOFTWARE_NOT_UPDATED, await ValidateTasks.ValidateSoftware());
-            Assert.Equal(ValidateTasks.ValidationErrors.E_SOFTWARE_NOT_UPDATED, await ValidateTasks.ValidateCfg());
+            Assert.Equal(ValidateTasks.ValidationErrors.E_CFG_NOT_UPDATED, await ValidateTasks.ValidateCfg());
 
             File.WriteAllBytes(Path.Combine(_drive, "USB.cfg"), UsbCfg("0213"));
             Assert.Equal(ValidateTasks.ValidationErrors.E_OK, await ValidateTasks.ValidateSoftware());

@@ -70,10 +70,11 @@ namespace RenlaRio.Tasks
 			{
 				if (configFileData != null && configFileData.Length >= 1)
 				{
-					FileStream fs = new FileStream(cfgFolderPath, FileMode.Create, FileAccess.Write);
-					fs.Write(configFileData, 0, configFileData.Length);
-					fs.Flush();
-					fs.Dispose();
+					using (FileStream fs = new FileStream(cfgFolderPath, FileMode.Create, FileAccess.Write))
+					{
+						fs.Write(configFileData, 0, configFileData.Length);
+						fs.Flush();
+					}
 					e = UpdateErrors.E_OK;
 					return e;
 				}
@@ -104,10 +105,11 @@ namespace RenlaRio.Tasks
 			{
 				if (software != null && software.Length >= 1)
 				{
-					FileStream fs = new FileStream(softwarePath, FileMode.Create, FileAccess.Write);
-					fs.Write(software, 0, software.Length);
-					fs.Flush();
-					fs.Dispose();
+					using (FileStream fs = new FileStream(softwarePath, FileMode.Create, FileAccess.Write))
+					{
+						fs.Write(software, 0, software.Length);
+						fs.Flush();
+					}
 					e = UpdateErrors.E_OK;
 					return e;
 				}
@@ -233,6 +235,12 @@ namespace RenlaRio.Tasks
 				if (Directory.Exists(audioFolderPath + "_new"))
 				{
 					RetryIo(() => Directory.Delete(audioFolderPath + "_new", recursive: true), "Delete new audio folder");
+				}
+				// The original audios wait in aux while AUDIO is replaced; they go back when no
+				// AUDIO folder took their place.
+				if (Directory.Exists(audioFolderPath + "_aux") && !Directory.Exists(audioFolderPath))
+				{
+					RetryIo(() => Directory.Move(audioFolderPath + "_aux", audioFolderPath), "Restore audio folder from aux");
 				}
 				if (Directory.Exists(audioFolderPath + "_aux"))
 				{

@@ -193,7 +193,10 @@ namespace RenlaRio.Tasks
 
                 //Obtencion del tamanio del fichero de test para saber el exacto del mes si este ha sido modificado.
                 string sn = Globals.CurrentDeviceSN.Substring(4); // Ignorar los primeros 4 caracteres del serial
-                // This name uses the serial without its first four characters for every version.
+                // As in filteronlyCorrectTestFiles, versions below 210 drop five characters.
+                if (Int32.Parse(Globals.CurrentDevice.soft_version) < 210) {
+                    sn = Globals.CurrentDeviceSN.Substring(5);
+                }
                 string testName = $"R100_{sn}_{currentMonth}.TXT";
                 // The size is stored only when the file exists; otherwise the globals keep their
                 // previous values.

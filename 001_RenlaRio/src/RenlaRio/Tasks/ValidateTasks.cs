@@ -283,7 +283,7 @@ namespace RenlaRio.Tasks
                     else
                     {
                         BravoLin.Utils.Log.AddError("El servicio de verificación de cfg, ha dado error o respuesta negativa" + Globals.CurrentDeviceSN);
-                        _estate = ValidationErrors.E_SOFTWARE_NOT_UPDATED;
+                        _estate = ValidationErrors.E_CFG_NOT_UPDATED;
                     }
                 }
             }

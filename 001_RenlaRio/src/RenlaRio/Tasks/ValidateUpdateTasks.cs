@@ -26,10 +26,10 @@ namespace RenlaRio.Tasks
 
 
         /// <summary>
-        /// Language folders here start at lang0. The wav count is compared with the number of
-        /// languages, not with NumAudios. Missing folders are skipped, and only the last existing
-        /// folder sets the result, which stays E_UNKONW if none exist. Throws when PendingUpdates,
-        /// AudioS or AudiosOpts is null. The "wav" suffix match is case-sensitive.
+        /// Language folders start at lang1, as the audio update writes them. Each wav count is
+        /// compared with NumAudios. Missing folders are skipped, the first failing folder sets the
+        /// result, and it stays E_UNKONW if none exist. Throws when PendingUpdates, AudioS or
+        /// AudiosOpts is null. The "wav" suffix match is case-sensitive.
         /// </summary>
         public static async Task<ValidateErrors> CheckAudio()
         {
@@ -40,7 +40,7 @@ namespace RenlaRio.Tasks
             {
                 for (int i = 0; i < Globals.PendingUpdates.AudioS.AudiosOpts.AudiosList.Count(); i++)
                 {
-                    string lang = Path.Combine(Globals.TorvaniaDrive, AudioPath, "lang" + i);
+                    string lang = Path.Combine(Globals.TorvaniaDrive, AudioPath, "lang" + (i + 1));
                     if (Directory.Exists(lang))
                     {
                         int audiosCounter = 0;
@@ -51,17 +51,17 @@ namespace RenlaRio.Tasks
                                 audiosCounter++; 
                             }
                         }
-                        if ((audiosCounter == Directory.GetFiles(lang).Length) && (audiosCounter == Globals.PendingUpdates.AudioS.AudiosOpts.AudiosList.Count()))
+                        if ((audiosCounter == Directory.GetFiles(lang).Length) && (audiosCounter == Globals.PendingUpdates.AudioS.NumAudios))
                         {
                             _estate = ValidateErrors.E_OK;
                         }
                         else if (audiosCounter != Directory.GetFiles(lang).Length)
                         {
-                            _estate = ValidateErrors.E_WRONG_NUMBER_LANGS;
+                            return ValidateErrors.E_WRONG_NUMBER_FILES;
                         }
                         else
                         {
-                            _estate = ValidateErrors.E_WRONG_NUMBER_FILES;
+                            return ValidateErrors.E_WRONG_NUMBER_FILES;
                         }
                     }
                 }
