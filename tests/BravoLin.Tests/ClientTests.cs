@@ -84,6 +84,7 @@ namespace BravoLin.Tests
 
             Assert.Equal("1.4", version.Version);
             Assert.Equal(104, version.version_num);
+            Assert.True((await Globals.Client.TryCheckVersionAsync()).NewVersionAvailable);
             Assert.Equal(new[] { TestCloud.Serial, "R100B00001" }, devices.Select(d => d.serial));
             var device = devices[0];
             Assert.Equal("North", device.group.name);

@@ -60,6 +60,7 @@ namespace RenlaRio.Utils.WebClient.Objects
 
             return new VersionResult
             {
+                NewVersionAvailable = true,
                 Version = new Version(versionMajor,versionMinot),
                 ReleaseNotes = releaseNotes,
                 ErrorMessage = "WARINING: Current version is not the last one"
