@@ -64,8 +64,9 @@ namespace RenlaRio
         {
             base.OnMouseDown(e);
             // The window has no title bar (WindowStyle None), so pressing on its body is how it
-            // gets moved.
-            this.DragMove();
+            // gets moved. DragMove needs the primary button down, so only that button moves it.
+            if (e.ChangedButton == MouseButton.Left)
+                this.DragMove();
         }
 
 
@@ -173,8 +174,7 @@ namespace RenlaRio
             var result = await Task.Run(() => { return Globals.Client.TryLoginAsync(LoginData.UserName, PassBox.Password); });
             UsbSyncVersion version_info = await Task.Run(() => { return CheckVersion(); });
             // A successful login whose version check gave ERROR_CONNECTION or UNKNOWN matches
-            // neither of the first two branches. It then falls through to the error messages
-            // below.
+            // neither of the first two branches and is reported as a connection error.
             if (result.Succeeded && version_info.status == VERSION_STATUS.NO_NEED_UPDATE)
             {
                 MainWindow pagina = new MainWindow();
@@ -186,6 +186,10 @@ namespace RenlaRio
             {
                 string text_update = Properties.LangResources.unsuported_version + download_link;
                 await ShowUpdateDialog();
+            }
+            else if (result.Succeeded)
+            {
+                MessageBox.Show(Properties.LangResources.login_err_connect);
             }
             else if (result.FirstLoginIn)
             {

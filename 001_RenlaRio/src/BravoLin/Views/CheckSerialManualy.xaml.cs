@@ -44,6 +44,9 @@ namespace BravoLin.Views
             InitializeComponent();
             cehckDeviceUSBConnection();
             resetView();
+            // The poll runs only while the page is shown.
+            Loaded += (s, e) => timer.Start();
+            Unloaded += (s, e) => timer.Stop();
         }
 
         private void navigateBackButton_Click(object sender, RoutedEventArgs e)

@@ -83,10 +83,14 @@ namespace BravoLin.Views
             scanWifi();
             pruebaCFG();
             checkUSB(null, null);
+            // The poll pauses while the page is not shown and resumes unless Ready stopped it.
+            Unloaded += (s, e) => { resumeTimer = timer.IsEnabled; timer.Stop(); };
+            Loaded += (s, e) => { if (resumeTimer) timer.Start(); };
             
         }
 
         DispatcherTimer timer;
+        bool resumeTimer = false;
 
 
 
@@ -997,7 +1001,7 @@ namespace BravoLin.Views
 
 
                     // Eliminamos el fichero de desbloqueo del dispositivo.
-                    DeviceKeyResult key = await Globals.Client.TryGetDeviceUnlockKeyAsync(Globals.CurrentDeviceSN).ConfigureAwait(false);
+                    DeviceKeyResult key = await Globals.Client.TryGetDeviceUnlockKeyAsync(Globals.CurrentDeviceSN);
                     if (key.Succeeded)
                     {
                         string unlockFilepath = System.IO.Path.Combine(Globals.TorvaniaDrive.Replace("\\", "//"), key.UnlockKey + ".dat");

@@ -89,13 +89,22 @@ namespace RenlaRio.Views
 
             if (response == IniErrors.E_OK)
             {
-                byte[] data = File.ReadAllBytes(Globals.TorvaniaDrive + "\\USB.cfg");
+                BravoLin.Utils.WebClient.Objects.Response.CheckCFGResponse checkResponse = null;
+                try
+                {
+                    byte[] data = File.ReadAllBytes(Globals.TorvaniaDrive + "\\USB.cfg");
                 
-                var checkResponse = await Task.Run(() => { return Globals.Client.TryCheckDeviceCFG(data, Globals.CurrentDeviceSN); });
+                    checkResponse = await Task.Run(() => { return Globals.Client.TryCheckDeviceCFG(data, Globals.CurrentDeviceSN); });
+                }
+                catch
+                {
+                    // An unreadable or missing USB.cfg leaves checkResponse null.
+                }
 
                 // Proceed on status 1, or on status 0 only when the returned serial equals the
-                // expected one; anything else opens the mismatch dialog.
-                if(checkResponse.Status == 1 || (checkResponse.Status == 0 && checkResponse.sn == Globals.CurrentDeviceSN))
+                // expected one; anything else, a failed check (null) included, opens the mismatch
+                // dialog.
+                if(checkResponse != null && (checkResponse.Status == 1 || (checkResponse.Status == 0 && checkResponse.sn == Globals.CurrentDeviceSN)))
                 {
                     checkDevicePB.Visibility = Visibility.Hidden;
                     checDeviceButton.IsEnabled = true;

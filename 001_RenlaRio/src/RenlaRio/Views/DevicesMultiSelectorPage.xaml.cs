@@ -139,7 +139,9 @@ namespace RenlaRio.Views
                 }
             }
             // CurrentPage is set before slicing because the slice end is read from _currentPage:
-            // page 1 gives items 0 to 11.
+            // page 1 gives items 0 to 11. As in the search, 0 first makes 1 always raise the
+            // change notifications, so a reload on page 1 recomputes the page count and buttons.
+            CurrentPage = 0;
             CurrentPage = 1;
             ListDevicesSource = GetCurrentPageElements(0, (_currentPage*MAX_ITEMS_PAG), _org_list_devices);
 

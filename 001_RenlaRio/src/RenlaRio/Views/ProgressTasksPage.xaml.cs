@@ -373,7 +373,7 @@ namespace RenlaRio.Views
                 bool result_all = false;
                 bool result_sync = false;
 
-                result = await CheckDrive().ConfigureAwait(false);
+                result = await CheckDrive();
 
                 // The return still passes through the finally block, so a session report is
                 // attempted even when no drive was found.
@@ -389,19 +389,18 @@ namespace RenlaRio.Views
                     $"[USB_SYNC] DEVICE_FW_VERSION sessionId={Globals.CurrentSyncSessionId} " +
                     $"sn={Globals.CurrentDeviceSN} fw={currentDeviceFw ?? "unknown"}");
 
-                result = await SyncEpisodes((int)StepsNums.SYNC_EPI).ConfigureAwait(false);
+                result = await SyncEpisodes((int)StepsNums.SYNC_EPI);
 
                 result_sync = result;
 
                 // Tests are uploaded even when the episode upload failed; that failure is carried
                 // in result_sync.
-                result = await SyncTest((int)StepsNums.SYNC_TEST).ConfigureAwait(false);
+                result = await SyncTest((int)StepsNums.SYNC_TEST);
 
                 result_sync &= result;
 
                 var capabilities = await Globals.Client
-                    .TryGetSyncCapabilitiesAsync(Globals.CurrentDeviceSN)
-                    .ConfigureAwait(false);
+                    .TryGetSyncCapabilitiesAsync(Globals.CurrentDeviceSN);
 
                 Globals.CurrentSyncCapabilities = capabilities;
 
@@ -451,13 +450,13 @@ namespace RenlaRio.Views
                     return;
                 }
 
-                result = await SyncConfiguration((int)StepsNums.SYNC_CONF).ConfigureAwait(false);
+                result = await SyncConfiguration((int)StepsNums.SYNC_CONF);
 
                 result_sync &= result;
 
                 // CheckUpdate runs even if the configuration upload failed; that failure only
                 // lowers result_sync.
-                result = await CheckUpdate((int)StepsNums.CHECK_UPDATES).ConfigureAwait(false);
+                result = await CheckUpdate((int)StepsNums.CHECK_UPDATES);
 
                 result_all = result;
 
@@ -501,7 +500,7 @@ namespace RenlaRio.Views
                 // Audio goes first. When audio is not allowed the row is skipped and counts as
                 // success.
                 if (capabilities.can_sync_audio)
-                    result = await UpdateAudios((int)StepsNums.UPDATE_AUDIO).ConfigureAwait(false);
+                    result = await UpdateAudios((int)StepsNums.UPDATE_AUDIO);
                 else
                 {
                     MarkStepAsSkipped((int)StepsNums.UPDATE_AUDIO);
@@ -516,7 +515,7 @@ namespace RenlaRio.Views
                 if (result)
                 {
                     if (capabilities.can_sync_software)
-                        result = await UpdateSoftware((int)StepsNums.UPDATE_SOFT).ConfigureAwait(false);
+                        result = await UpdateSoftware((int)StepsNums.UPDATE_SOFT);
                     else
                     {
                         MarkStepAsSkipped((int)StepsNums.UPDATE_SOFT);
@@ -528,7 +527,7 @@ namespace RenlaRio.Views
 
                 if (result)
                 {
-                    result = await UpdateConfig((int)StepsNums.UPDATE_CONF).ConfigureAwait(false);
+                    result = await UpdateConfig((int)StepsNums.UPDATE_CONF);
                 }
 
                 result_all &= result;
@@ -537,11 +536,11 @@ namespace RenlaRio.Views
                 // runs; it returns true, so result_all keeps the false from the failed step.
                 if (result)
                 {
-                    result = await CheckFiles((int)StepsNums.UPDATE_CHECK, capabilities).ConfigureAwait(false);
+                    result = await CheckFiles((int)StepsNums.UPDATE_CHECK, capabilities);
                 }
                 else
                 {
-                    result = await CleanUpdate((int)StepsNums.UPDATE_CLEAN).ConfigureAwait(false);
+                    result = await CleanUpdate((int)StepsNums.UPDATE_CLEAN);
                 }
 
                 result_all &= result;
@@ -899,7 +898,7 @@ namespace RenlaRio.Views
                         Globals.PendingUpdates.AudioS.IsNeccesary &&
                         !Globals.PendingUpdates.AudioS.NotCompatible)
                     {
-                        result = await ValidateTasks.CheckPendingUpdates().ConfigureAwait(false) == ValidateTasks.ValidationErrors.E_OK;
+                        result = await ValidateTasks.CheckPendingUpdates() == ValidateTasks.ValidationErrors.E_OK;
                     }
                 }
             }
@@ -1255,14 +1254,12 @@ namespace RenlaRio.Views
                 step.SkipVisibility = Visibility.Collapsed;
             }
 
-            // After ConfigureAwait(false) the rest may run off the UI thread, which is why the
-            // navigation below goes through the dispatcher.
-            if (await Task.Run(() => UnlockDeviceTasks.Unlock()).ConfigureAwait(false) == UnlockDeviceTasks.UnlockErrors.E_OK)
+            if (await Task.Run(() => UnlockDeviceTasks.Unlock()) == UnlockDeviceTasks.UnlockErrors.E_OK)
             {
                 msg_status.IsError = Visibility.Collapsed;
                 msg_status.InProccess = Visibility.Visible;
                 // RunTasks starts a new session id, so each retry queues its own report.
-                await this.RunTasks().ConfigureAwait(false);
+                await this.RunTasks();
             }
             else
             {

@@ -387,7 +387,7 @@ namespace RenlaRio.Views
             NavigationService.Navigate(new ProgressTasksPage());
         }
 
-        private void SelectDriveClick(object sender, RoutedEventArgs e)
+        private async void SelectDriveClick(object sender, RoutedEventArgs e)
         {
             // The dialog host is closed before the folder dialog opens over the page.
             ValidationStatusDialogHost.IsOpen = false;
@@ -400,8 +400,14 @@ namespace RenlaRio.Views
             ValidationStatusSourceBtn = list_vision_btn;
 
             // After a successful pick, IniProccess starts over. Its CheckDrive then finds the
-            // chosen directory and returns true without unlocking.
+            // chosen directory and returns true without unlocking, so the picked drive is
+            // unlocked here first, as CheckDrive does after its own selection.
             IniErrors result = SelectDrive();
+
+            if (result == IniErrors.E_OK)
+            {
+                result = await Task.Run(() => UnlockDevice());
+            }
 
             if (result == IniErrors.E_OK)
             {
