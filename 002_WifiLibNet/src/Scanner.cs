@@ -81,9 +81,9 @@ namespace WifiLibNet
             }
             catch (Exception e)
             {
-                // Any exception, including a marshalling fault, is replaced by a generic one, and
-                // the original exception is not attached.
-                throw new Exception("Runtime Exception");
+                // Any exception, including a marshalling fault, is replaced by a generic one that
+                // carries the original as its inner exception.
+                throw new Exception("Runtime Exception", e);
             }
         }
 
@@ -117,8 +117,8 @@ namespace WifiLibNet
                     else
                     {
                         interfaces = new WLAN_INTERFACE_INFO[0];
-                        // This return skips WlanCloseHandle, so the open client handle is not
-                        // closed on this path.
+                        // The open client handle is closed before this error is returned.
+                        WlanCloseHandle(phClientHandel, IntPtr.Zero);
                         return (int)Constants.IError.E_ENUMERATING_INTERFACES;
                     }
                     //close handle before leaving the windows application
@@ -138,7 +138,7 @@ namespace WifiLibNet
             }
             catch (Exception e)
             {
-                throw new Exception("Runtime Exception");
+                throw new Exception("Runtime Exception", e);
             }
         }
     }

@@ -31,8 +31,8 @@ namespace WifiLibNet
             dot11_phy_type_hrdsss = 5,
             dot11_phy_type_erp = 6,
             dot11_phy_type_ht = 7,
-            dot11_phy_type_IHV_start = 8,
-            dot11_phy_type_IHV_end = 9
+            dot11_phy_type_IHV_start = unchecked((int)0x80000000),
+            dot11_phy_type_IHV_end = unchecked((int)0xffffffff)
         }
         public enum DOT11_AUTH_ALGORITHM
         {
