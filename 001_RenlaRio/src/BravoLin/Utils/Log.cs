@@ -37,7 +37,7 @@ namespace BravoLin.Utils
 
         public static void AddData(string format, object[] data)
         {
-            Serilog.Log.Information("Data: ", data);
+            Serilog.Log.Information("Data: " + format, data);
         }
 
         public static void Close()
