@@ -55,10 +55,6 @@ namespace RenlaRio.Tasks
                         {
                             _estate = ValidateErrors.E_OK;
                         }
-                        else if (audiosCounter != Directory.GetFiles(lang).Length)
-                        {
-                            return ValidateErrors.E_WRONG_NUMBER_FILES;
-                        }
                         else
                         {
                             return ValidateErrors.E_WRONG_NUMBER_FILES;
