@@ -18,17 +18,17 @@ namespace WifiLibNet
             int ret=0;
             // Client version 2 in the low word and 0 in the high word.
             const UInt32 WLAN_API_MAKE_VERSION_2_0 = (((UInt32)0) << 16) | ((UInt32)2);
-            UInt32 clientHandle = WLAN_API_MAKE_VERSION_2_0;
+            UInt32 clientVersion = WLAN_API_MAKE_VERSION_2_0;
             UInt32 negotiatedVersion = 0;
-            IntPtr phClientHandel = IntPtr.Zero;
+            IntPtr phClientHandle = IntPtr.Zero;
             try
             {
                 //Open a handle between this application and the client.
-                if (WlanOpenHandle(clientHandle, IntPtr.Zero, out negotiatedVersion, out phClientHandel) == (uint) Constants.IError.E_SUCCESS)
+                if (WlanOpenHandle(clientVersion, IntPtr.Zero, out negotiatedVersion, out phClientHandle) == (uint) Constants.IError.E_SUCCESS)
                     {
                     //here we are provided with pointers to the interfaces unmanaged resources needed to manipulate them
                     IntPtr phInterfaceList = IntPtr.Zero;
-                    if (WlanEnumInterfaces(phClientHandel, IntPtr.Zero, out phInterfaceList) == (uint) Constants.IError.E_SUCCESS)
+                    if (WlanEnumInterfaces(phClientHandle, IntPtr.Zero, out phInterfaceList) == (uint) Constants.IError.E_SUCCESS)
                     {
                         //Get informations about each interface :
                         //iterate on the unmanaged memory with phInterfaceList to marshalise all informations
@@ -40,7 +40,7 @@ namespace WifiLibNet
                         IntPtr ppAvailableNetworkList = IntPtr.Zero;
                         // The native status is kept as is, so a failure here returns that raw code
                         // rather than an IError value.
-                        uint error = WlanGetAvailableNetworkList(phClientHandel, ref guid, 0, IntPtr.Zero, ref ppAvailableNetworkList);
+                        uint error = WlanGetAvailableNetworkList(phClientHandle, ref guid, 0, IntPtr.Zero, ref ppAvailableNetworkList);
                         if (error == (uint)Constants.IError.E_SUCCESS)
                         {
                             WLAN_AVAILABLE_NETWORK_LIST AvailableList = new WLAN_AVAILABLE_NETWORK_LIST(ppAvailableNetworkList);
@@ -58,7 +58,7 @@ namespace WifiLibNet
                         ret = (int)Constants.IError.E_ENUMERATING_INTERFACES;
                     }
                     //close handle before leaving the windows application
-                    if (WlanCloseHandle(phClientHandel, IntPtr.Zero) != (uint) Constants.IError.E_SUCCESS)
+                    if (WlanCloseHandle(phClientHandle, IntPtr.Zero) != (uint) Constants.IError.E_SUCCESS)
                     {
                         // A close failure takes precedence over an earlier list error, and any
                         // networks already read are dropped.
@@ -94,17 +94,17 @@ namespace WifiLibNet
         public int EnumerateInterfaces(out WLAN_INTERFACE_INFO[] interfaces)
         {
             const UInt32 WLAN_API_MAKE_VERSION_2_0 = (((UInt32)0) << 16) | ((UInt32)2);
-            UInt32 clientHandle = WLAN_API_MAKE_VERSION_2_0;
+            UInt32 clientVersion = WLAN_API_MAKE_VERSION_2_0;
             UInt32 negotiatedVersion = 0;
-            IntPtr phClientHandel = IntPtr.Zero;
+            IntPtr phClientHandle = IntPtr.Zero;
             try
             {
                 //Open a handle between this application and the client.
-                if (WlanOpenHandle(clientHandle, IntPtr.Zero, out negotiatedVersion, out phClientHandel) == (uint)Constants.IError.E_SUCCESS)
+                if (WlanOpenHandle(clientVersion, IntPtr.Zero, out negotiatedVersion, out phClientHandle) == (uint)Constants.IError.E_SUCCESS)
                 {
                     //here we are provided with pointers to the interfaces unmanaged resources needed to manipulate them
                     IntPtr phInterfaceList = IntPtr.Zero;
-                    if (WlanEnumInterfaces(phClientHandel, IntPtr.Zero, out phInterfaceList) == (uint)Constants.IError.E_SUCCESS)
+                    if (WlanEnumInterfaces(phClientHandle, IntPtr.Zero, out phInterfaceList) == (uint)Constants.IError.E_SUCCESS)
                     {
                         //Get informations about each interface :
                         //iterate on the unmanaged memory with phInterfaceList to marshalise all informations
@@ -118,11 +118,11 @@ namespace WifiLibNet
                     {
                         interfaces = new WLAN_INTERFACE_INFO[0];
                         // The open client handle is closed before this error is returned.
-                        WlanCloseHandle(phClientHandel, IntPtr.Zero);
+                        WlanCloseHandle(phClientHandle, IntPtr.Zero);
                         return (int)Constants.IError.E_ENUMERATING_INTERFACES;
                     }
                     //close handle before leaving the windows application
-                    if (WlanCloseHandle(phClientHandel, IntPtr.Zero) != (uint)Constants.IError.E_SUCCESS)
+                    if (WlanCloseHandle(phClientHandle, IntPtr.Zero) != (uint)Constants.IError.E_SUCCESS)
                     {
                         // Interfaces read before a close failure are discarded.
                         interfaces = new WLAN_INTERFACE_INFO[0];

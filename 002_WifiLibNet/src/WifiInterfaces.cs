@@ -56,11 +56,8 @@ namespace WifiLibNet
                 for (int i = 0; i < dwNumberOfItems; i++) {
                     //IntPtr : compatible memory pointer with C pointer on x86 and x64 architectures
                     IntPtr pItemList = new IntPtr(pList.ToInt64() + (i * Marshal.SizeOf(typeof(WLAN_INTERFACE_INFO))) + offset);
-                    WLAN_INTERFACE_INFO wifiInfo;
-                    wifiInfo = new WLAN_INTERFACE_INFO();
                     //marshal data from an unmanaged block of memory to a managed object.
-                    wifiInfo = (WLAN_INTERFACE_INFO)Marshal.PtrToStructure(pItemList, typeof(WLAN_INTERFACE_INFO));
-                    info[i] = wifiInfo;
+                    info[i] = (WLAN_INTERFACE_INFO)Marshal.PtrToStructure(pItemList, typeof(WLAN_INTERFACE_INFO));
                 }
             }
         }
@@ -93,7 +90,7 @@ namespace WifiLibNet
         
         [DllImport("wlanapi.dll", SetLastError = true)]
         public static extern UInt32 WlanOpenHandle(UInt32 dwClientVersion,
-            IntPtr pReserved, out UInt32 pdwNegotiatedVersion, out IntPtr phClientHandel);
+            IntPtr pReserved, out UInt32 pdwNegotiatedVersion, out IntPtr phClientHandle);
 
         [DllImport("wlanapi.dll", SetLastError = true)]
         public static extern UInt32 WlanCloseHandle(IntPtr hClientHandle, IntPtr pReserved);

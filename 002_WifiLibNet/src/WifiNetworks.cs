@@ -115,8 +115,8 @@ namespace WifiLibNet
                 {
                     // Entries are read at base + 8 + i * Marshal.SizeOf of the managed struct.
                     // That only works if the managed layout exactly matches the native entry size.
-                    IntPtr IpNetList = new IntPtr(ppAvailableNetworkList.ToInt64() + (i * Marshal.SizeOf(typeof(WLAN_AVAILABLE_NETWORK))) + offset);
-                    wlanAvailableNetwork[i] = (WLAN_AVAILABLE_NETWORK)Marshal.PtrToStructure(IpNetList, typeof(WLAN_AVAILABLE_NETWORK));
+                    IntPtr lpNetList = new IntPtr(ppAvailableNetworkList.ToInt64() + (i * Marshal.SizeOf(typeof(WLAN_AVAILABLE_NETWORK))) + offset);
+                    wlanAvailableNetwork[i] = (WLAN_AVAILABLE_NETWORK)Marshal.PtrToStructure(lpNetList, typeof(WLAN_AVAILABLE_NETWORK));
                 }
             }
 
