@@ -47,10 +47,6 @@ namespace BravoLin.Utils
         [DllImport("cfgmgr32.dll")]
         private static extern int CM_Get_Parent(out uint pdnDevInst, uint dnDevInst, int ulFlags);
 
-        // cfgmgr32 has no ancestor lookup: the node above is the parent's parent.
-        [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Parent")]
-        private static extern int CM_Get_Ancestor(out uint pdnDevInst, uint dnDevInst, int ulFlags);
-
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
         private static extern int CM_Request_Device_EjectW(uint dnDevInst, out int pVetoType, StringBuilder pszVetoName, int ulNameLength, int ulFlags);
 
@@ -184,7 +180,7 @@ namespace BravoLin.Utils
                     return true;
 
                 // Si no, intenta con el ancestro
-                if (CM_Get_Ancestor(out uint ancestorInst, target, 0) == 0)
+                if (CM_Get_Parent(out uint ancestorInst, target, 0) == 0)
                 {
                     // Cleared so a veto name from the first attempt is not reported for the
                     // second.

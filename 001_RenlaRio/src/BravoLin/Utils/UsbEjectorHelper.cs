@@ -21,10 +21,10 @@ namespace BravoLin.Utils
         // ------------------- IOCTLs y constantes -------------------
         private const uint IOCTL_STORAGE_EJECT_MEDIA = 0x002D4808;
         private const int OPEN_EXISTING = 3;
-        private const int GENERIC_READ = unchecked((int)0x80000000);
         /// <summary>
         /// 0x80000000 exceeds int.MaxValue; unchecked keeps the bit pattern as a negative int.
         /// </summary>
+        private const int GENERIC_READ = unchecked((int)0x80000000);
         private const int GENERIC_WRITE = unchecked((int)0x40000000);
 
         // ------------------- WinAPI -------------------
@@ -54,10 +54,6 @@ namespace BravoLin.Utils
 
         [DllImport("cfgmgr32.dll")]
         private static extern int CM_Get_Parent(out uint pdnDevInst, uint dnDevInst, int ulFlags);
-
-        // cfgmgr32 has no ancestor lookup: the node above is the parent's parent.
-        [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Parent")]
-        private static extern int CM_Get_Ancestor(out uint pdnDevInst, uint dnDevInst, int ulFlags);
 
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
         private static extern int CM_Request_Device_EjectW(
@@ -139,7 +135,7 @@ namespace BravoLin.Utils
                     return true;
 
                 uint ancestorInst;
-                if (CM_Get_Ancestor(out ancestorInst, target, 0) == 0)
+                if (CM_Get_Parent(out ancestorInst, target, 0) == 0)
                 {
                     // Cleared so the first attempt's veto name is not reported for the second.
                     sb.Clear();
