@@ -151,7 +151,7 @@ namespace BravoLin.Tests
             WriteAudios("AUDIO", 2, 2);
 
             Assert.Equal(ValidateTasks.AudiosValidationResult.CORRECT, await ValidateTasks.CheckAudios("\\AUDIO"));
-            Assert.Equal(ValidateTasks.ValidationErrors.E_OK, await ValidateTasks.CheckPendingUpdates());
+            Assert.Equal(ValidateTasks.ValidationErrors.E_OK, await ValidateTasks.ValidateAudios());
 
             File.WriteAllText(Path.Combine(_drive, "AUDIO", "lang2", "aud_02.wav"), "");
             Assert.Equal(ValidateTasks.AudiosValidationResult.ERR_NOT_ALL_AUDIOS, await ValidateTasks.CheckAudios("\\AUDIO"));
@@ -159,7 +159,7 @@ namespace BravoLin.Tests
             File.WriteAllText(Path.Combine(_drive, "AUDIO", "lang2", "aud_02.wav"), "RIFF");
             File.WriteAllText(Path.Combine(_drive, "AUDIO", "lang1", "readme.txt"), "x");
             Assert.Equal(ValidateTasks.AudiosValidationResult.ERR_NOT_ALL_AUDIOS, await ValidateTasks.CheckAudios("\\AUDIO"));
-            Assert.Equal(ValidateTasks.ValidationErrors.E_AUDIOS_WRONG, await ValidateTasks.CheckPendingUpdates());
+            Assert.Equal(ValidateTasks.ValidationErrors.E_AUDIOS_WRONG, await ValidateTasks.ValidateAudios());
 
             Directory.Delete(Path.Combine(_drive, "AUDIO", "lang2"), true);
             Assert.Equal(ValidateTasks.AudiosValidationResult.ERR_NOT_ALL_AUDIOS, await ValidateTasks.CheckAudios("\\AUDIO"));

@@ -83,7 +83,7 @@ namespace RenlaRio.Tasks
 			catch (Exception ex)
 			{
 				e = UpdateErrors.E_WRONG_FOLDER;
-				Log.Error(ex.FormatToLog("UploadConfigurationTask", "UpdateConfig"));
+				Log.Error(ex.FormatToLog("UpdateTasks", "UpdateConfig"));
 			}
 			return e;
 		}
@@ -118,7 +118,7 @@ namespace RenlaRio.Tasks
 			catch (Exception ex)
 			{
 				e = UpdateErrors.E_WRONG_FOLDER;
-				Log.Error(ex.FormatToLog("UploadConfigurationTask", "UpdateConfig"));
+				Log.Error(ex.FormatToLog("UpdateTasks", "UpdateSoftware"));
 			}
 			return e;
 		}

@@ -29,8 +29,7 @@ namespace RenlaRio.Tasks
 			string[] episodes = TryGetEpisodeCollection(Globals.TorvaniaDrive);
 			if (episodes != null && episodes.Length != 0)
 			{
-				string[] array = episodes;
-				foreach (string episodeFile in array)
+				foreach (string episodeFile in episodes)
 				{
 					byte[] episodeData = TryReadEpisode(episodeFile);
 					if (episodeData != null)
@@ -80,8 +79,7 @@ namespace RenlaRio.Tasks
 					string deviceEpisodeNumber = Globals.CurrentDeviceSN.Substring(4);
 					string[] epiFields = new string[0];
 					string re = "_|~";
-					string[] array = epis;
-					foreach (string epi in array)
+					foreach (string epi in epis)
 					{
 						FileInfo fi = new FileInfo(epi);
 						if (fi.Extension != ".EPI")

@@ -235,9 +235,9 @@ namespace RenlaRio.Tasks
                 if (File.Exists(testFileName))
                 {
                     using (Stream stream = File.OpenRead(testFileName))
-                    using (BinaryReader memoryStream = new BinaryReader(stream))
+                    using (BinaryReader reader = new BinaryReader(stream))
                     {
-                        _content = memoryStream.ReadBytes((int)stream.Length);
+                        _content = reader.ReadBytes((int)stream.Length);
                     }
                 }
             }
@@ -249,6 +249,6 @@ namespace RenlaRio.Tasks
         }
 
 
-        private static string _testFolderName { get; } = $"TEST";
+        private static string _testFolderName { get; } = "TEST";
     }
 }

@@ -206,9 +206,9 @@ namespace RenlaRio.Tasks
                 string file = Path.Combine(Globals.TorvaniaDrive, _configName);
                 // A missing USB.cfg throws here and ends up as E_CONNECT.
                 using (Stream stream = File.OpenRead(file))
-                using (BinaryReader memoryStream = new BinaryReader(stream))
+                using (BinaryReader reader = new BinaryReader(stream))
                 {
-                    byte[] _contents = memoryStream.ReadBytes((int)stream.Length);
+                    byte[] _contents = reader.ReadBytes((int)stream.Length);
                     bool _result = await Globals.Client.TryCheckSoftware("", Globals.CurrentDeviceSN, _contents).ConfigureAwait(false);
                     if (_result)
                     {
@@ -227,7 +227,7 @@ namespace RenlaRio.Tasks
             {
                 _estate = ValidationErrors.E_CONNECT;
                 Log.Logger.Error(ex.FormatToLog(
-                    "UploadConfigurationTask", nameof(CheckPendingUpdates)
+                    nameof(ValidateTasks), nameof(ValidateSoftware)
                 ));
             }
             return _estate;
@@ -267,9 +267,9 @@ namespace RenlaRio.Tasks
                 }
                 string file = Path.Combine(Globals.TorvaniaDrive, _configName);
                 using (Stream stream = File.OpenRead(file))
-                using (BinaryReader memoryStream = new BinaryReader(stream))
+                using (BinaryReader reader = new BinaryReader(stream))
                 {
-                    byte[] _contents = memoryStream.ReadBytes((int)stream.Length);
+                    byte[] _contents = reader.ReadBytes((int)stream.Length);
                     bool _result = await Globals.Client.TryCheckConfig("", Globals.CurrentDeviceSN, _contents).ConfigureAwait(false);
 
 
@@ -291,7 +291,7 @@ namespace RenlaRio.Tasks
             {
                 _estate = ValidationErrors.E_CONNECT;
                 Log.Logger.Error(ex.FormatToLog(
-                    "UploadConfigurationTask", nameof(CheckPendingUpdates)
+                    nameof(ValidateTasks), nameof(ValidateCfg)
                 ));
             }
             return _estate;
@@ -302,7 +302,7 @@ namespace RenlaRio.Tasks
         /// that every file ends in "wav" (no dot required) and the file count. It does not check
         /// names or sizes.
         /// </summary>
-        public static async Task<ValidationErrors> CheckPendingUpdates()
+        public static async Task<ValidationErrors> ValidateAudios()
         {
             try
             {
@@ -346,7 +346,7 @@ namespace RenlaRio.Tasks
             catch (Exception ex)
             {
                 Log.Logger.Error(ex.FormatToLog(
-                    "UploadConfigurationTask", nameof(CheckPendingUpdates)
+                    nameof(ValidateTasks), nameof(ValidateAudios)
                 ));
                 // Any exception, including an unreadable card, is reported as E_CONNECT.
                 return ValidationErrors.E_CONNECT;
@@ -394,7 +394,7 @@ namespace RenlaRio.Tasks
             {
                 _estate = ValidationErrors.E_CONNECT;
                 Log.Logger.Error(ex.FormatToLog(
-                    "UploadConfigurationTask", nameof(CheckPendingUpdates)
+                    nameof(ValidateTasks), nameof(UpdateStatus)
                 ));
             }
             return _estate;

@@ -898,7 +898,7 @@ namespace RenlaRio.Views
                         Globals.PendingUpdates.AudioS.IsNeccesary &&
                         !Globals.PendingUpdates.AudioS.NotCompatible)
                     {
-                        result = await ValidateTasks.CheckPendingUpdates() == ValidateTasks.ValidationErrors.E_OK;
+                        result = await ValidateTasks.ValidateAudios() == ValidateTasks.ValidationErrors.E_OK;
                     }
                 }
             }

@@ -522,8 +522,7 @@ namespace RenlaRio.Views
             // Validando audios
             RenlaRio.Tasks.ValidateTasks.ValidationErrors step_error = await Task.Run(() =>
             {
-                // The audio step's result comes from CheckPendingUpdates.
-                return Tasks.ValidateTasks.CheckPendingUpdates();
+                return Tasks.ValidateTasks.ValidateAudios();
             });
 
             list_steps[pos].CircleProgress = false;
