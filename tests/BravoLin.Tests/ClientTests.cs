@@ -24,9 +24,9 @@ namespace BravoLin.Tests
 
             Assert.True(result.Succeeded);
             Assert.True(Globals.Client.hasPDFSyncRole);
-            Assert.Equal("tech", SessionHelper.TryGetSeesionUsername());
-            Assert.Equal("Lovelace, Ada", SessionHelper.TryGetSeesionName());
-            Assert.False(string.IsNullOrEmpty(SessionHelper.TryGetSeesionToken()));
+            Assert.Equal("tech", SessionHelper.TryGetSessionUsername());
+            Assert.Equal("Lovelace, Ada", SessionHelper.TryGetSessionName());
+            Assert.False(string.IsNullOrEmpty(SessionHelper.TryGetSessionToken()));
             Assert.False(string.IsNullOrEmpty(SessionHelper.TryGetAuthToken()));
         }
 
@@ -41,7 +41,7 @@ namespace BravoLin.Tests
             Assert.False(wrong.ErrorOnConnect);
             Assert.False(pending.Succeeded);
             Assert.True(pending.FirstLoginIn);
-            Assert.Null(SessionHelper.TryGetSeesionToken());
+            Assert.Null(SessionHelper.TryGetSessionToken());
         }
 
         [Fact]

@@ -93,8 +93,8 @@ namespace RenlaRio.Views
             DataContext = this;
             InitializeComponent();
 
-            UserMail.Text = SessionHelper.TryGetSeesionUsername();
-            UserName.Text = SessionHelper.TryGetSeesionName();
+            UserMail.Text = SessionHelper.TryGetSessionUsername();
+            UserName.Text = SessionHelper.TryGetSessionName();
             // LoadDevices is not awaited, so the constructor returns before any device is loaded
             // and the page first shows empty.
             this.LoadDevices();

@@ -31,8 +31,8 @@ namespace RenlaRio.Views
         public DevicesSelectorPage()
         {
             InitializeComponent();
-            this.UserMail.Text = SessionHelper.TryGetSeesionUsername();
-            this.UserName.Text = SessionHelper.TryGetSeesionName();
+            this.UserMail.Text = SessionHelper.TryGetSessionUsername();
+            this.UserName.Text = SessionHelper.TryGetSessionName();
             // A constructor cannot await, so the page shows before the devices arrive; the spinner
             // marks the wait.
             this.LoadDevices();

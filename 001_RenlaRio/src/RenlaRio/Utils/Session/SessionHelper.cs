@@ -46,7 +46,7 @@ namespace RenlaRio.Utils.Session
         /// Returns null when nothing is stored or when Unprotect throws, for example because the
         /// data was protected under other keys. The exception is logged, not rethrown.
         /// </summary>
-        public static string TryGetSeesionUsername()
+        public static string TryGetSessionUsername()
         {
             string result = null;
             try
@@ -55,17 +55,17 @@ namespace RenlaRio.Utils.Session
                 if (!string.IsNullOrEmpty(Settings.Default.sessionUsername))
                 {
                     result = DataProtector.Unprotect(Settings.Default.sessionUsername);
-                    Log.Logger.Information(" Service Log: Session Username Found! ".InformationLog(nameof(SessionHelper), nameof(TryGetSeesionUsername)));
+                    Log.Logger.Information(" Service Log: Session Username Found! ".InformationLog(nameof(SessionHelper), nameof(TryGetSessionUsername)));
                 }
             }
             catch (Exception ex)
             {
-                Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryGetSeesionUsername)));
+                Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryGetSessionUsername)));
             }
             return result;
         }
 
-        public static string TryGetSeesionName()
+        public static string TryGetSessionName()
         {
             string result = null;
             try
@@ -74,17 +74,17 @@ namespace RenlaRio.Utils.Session
                 if (!string.IsNullOrEmpty(Settings.Default.sessionName))
                 {
                     result = DataProtector.Unprotect(Settings.Default.sessionName);
-                    Log.Logger.Information(" Service Log: Session Name Found! ".InformationLog(nameof(SessionHelper), nameof(TryGetSeesionName)));
+                    Log.Logger.Information(" Service Log: Session Name Found! ".InformationLog(nameof(SessionHelper), nameof(TryGetSessionName)));
                 }
             }
             catch (Exception ex)
             {
-                Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryGetSeesionName)));
+                Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryGetSessionName)));
             }
             return result;
         }
 
-        public static string TryGetSeesionToken()
+        public static string TryGetSessionToken()
         {
             string result = null;
 
@@ -93,12 +93,12 @@ namespace RenlaRio.Utils.Session
                 if (!string.IsNullOrEmpty(Settings.Default.sessionToken))
                 {
                     result = DataProtector.Unprotect(Settings.Default.sessionToken);
-                    Log.Logger.Information(" Service Log: Session Token Found! ".InformationLog(nameof(SessionHelper), nameof(TryGetSeesionToken)));
+                    Log.Logger.Information(" Service Log: Session Token Found! ".InformationLog(nameof(SessionHelper), nameof(TryGetSessionToken)));
                 }
             }
             catch (Exception ex)
             {
-                Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryGetSeesionToken)));
+                Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryGetSessionToken)));
             }
 
             return result;
@@ -122,12 +122,12 @@ namespace RenlaRio.Utils.Session
                 }
                 catch (Exception ex)
                 {
-                    Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryStoreNameSettings)));
+                    Log.Logger.Error(ex.FormatToLog(nameof(SessionHelper), nameof(TryStoreUsernameSettings)));
                 }
             }
             else
             {
-                Log.Logger.Error(nameof(username).ArgumentNullLog(nameof(SessionHelper), nameof(TryStoreNameSettings)));
+                Log.Logger.Error(nameof(username).ArgumentNullLog(nameof(SessionHelper), nameof(TryStoreUsernameSettings)));
             }
 
             return result;

@@ -198,8 +198,8 @@ namespace RenlaRio.Utils.WebClient
 
 			try
 			{
-				var username = SessionHelper.TryGetSeesionUsername();
-				var token = SessionHelper.TryGetSeesionToken();
+				var username = SessionHelper.TryGetSessionUsername();
+				var token = SessionHelper.TryGetSessionToken();
 
 				using (var clientHandler = HttpRequestBuilder.GetHttpClientHandler())
 				using (var client = HttpRequestBuilder.GetHttpClient(clientHandler))
@@ -272,7 +272,7 @@ namespace RenlaRio.Utils.WebClient
 			}
 			catch (Exception ex)
 			{
-				Serilog.Log.Logger.Error(ex.FormatToLog(nameof(Client), nameof(TryUploadEpisodeDataAsync)));
+				Serilog.Log.Logger.Error(ex.FormatToLog(nameof(Client), nameof(TryGetDeviceUnlockKeyAsync)));
 			}
 
 			return result;
@@ -598,7 +598,7 @@ namespace RenlaRio.Utils.WebClient
 
 		public async Task<byte[]> TryGetSoftwareAsync(string serial)
 		{
-			byte[] configuration = null;
+			byte[] software = null;
 
 			try
 			{
@@ -610,7 +610,7 @@ namespace RenlaRio.Utils.WebClient
 					{
 						var reader = new BinaryReader(httpResponse.Content.ReadAsStreamAsync().Result);
 						var fileBuffer = reader.ReadBytes((int)reader.BaseStream.Length);
-						configuration = fileBuffer;
+						software = fileBuffer;
 					}
 				}
 			}
@@ -619,7 +619,7 @@ namespace RenlaRio.Utils.WebClient
 				Serilog.Log.Logger.Error(ex.FormatToLog(nameof(Client), nameof(TryGetSoftwareAsync)));
 			}
 
-			return configuration;
+			return software;
 		}
 
 		public async Task<byte[]> TryGetAudioAsync(string serial)

@@ -41,27 +41,27 @@ namespace RenlaRio.Utils.WebClient.Objects
             get { return _processError; }
         }
 
-        private static readonly VersionResult _connectErrort = new VersionResult
+        private static readonly VersionResult _connectError = new VersionResult
         {
             ErrorOnConnect = true,
             ErrorMessage = "ERROR: Can't connect with server or something go wrong, check logs..."
         };
         public static VersionResult ConnectError
         {
-            get { return _connectErrort; }
+            get { return _connectError; }
         }
 
         /// <summary>
         /// Builds a fresh instance on each call with only major and minor set, e.g. (2, 5) gives
         /// Version 2.5.
         /// </summary>
-        public static VersionResult NewVersion(int versionMajor,int versionMinot, string releaseNotes)
+        public static VersionResult NewVersion(int versionMajor,int versionMinor, string releaseNotes)
         {
 
             return new VersionResult
             {
                 NewVersionAvailable = true,
-                Version = new Version(versionMajor,versionMinot),
+                Version = new Version(versionMajor,versionMinor),
                 ReleaseNotes = releaseNotes,
                 ErrorMessage = "WARINING: Current version is not the last one"
             };
