@@ -114,7 +114,7 @@ namespace BravoLin
         {
             // Both attempts run before the version check, so they also run on old versions.
             var searchResult = WindowsServiceHelper.TryDisableSearchService();
-            var storeResult = WindowsServiceHelper.TryDisableStoragementService();
+            var storeResult = WindowsServiceHelper.TryDisableStorageService();
 
             // On version 6.2 or lower only the compatibility warning is shown, not the failure
             // message.
@@ -134,7 +134,7 @@ namespace BravoLin
         private static void StopWindowsServices()
         {
             var searchResult = WindowsServiceHelper.TryStopSearchService();
-            var storeResult = WindowsServiceHelper.TryStopStoragementService();
+            var storeResult = WindowsServiceHelper.TryStopStorageService();
 
             if (Environment.OSVersion.Version >= new Version(6, 2))
             {

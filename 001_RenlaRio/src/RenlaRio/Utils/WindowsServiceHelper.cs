@@ -41,7 +41,7 @@ namespace RenlaRio.Utils
 
         #region Private Properties
         private static string _windowsSearchServiceName { get; } = "WSearch";
-        private static string _storagementServiceName { get; } = "StorSvc";
+        private static string _storageServiceName { get; } = "StorSvc";
         /// <summary>
         /// Counts one-second polls. 30 means a stop or start wait ends after about 30 seconds, plus
         /// the time each status query takes.
@@ -71,11 +71,11 @@ namespace RenlaRio.Utils
 
             return result;
         }
-        public static ServiceDisableResult TryDisableStoragementService()
+        public static ServiceDisableResult TryDisableStorageService()
         {
             var result = ServiceDisableResult.Failed;
 
-            var startInfo = TryGetProcessStartInfo(_storagementServiceName, ServiceStartMode.Disabled);
+            var startInfo = TryGetProcessStartInfo(_storageServiceName, ServiceStartMode.Disabled);
             if (startInfo != null)
             {
                 result = TryRunProcessStartInfo(startInfo);
@@ -121,13 +121,13 @@ namespace RenlaRio.Utils
             return result;
         }
 
-        public static ServiceStopResult TryStopStoragementService()
+        public static ServiceStopResult TryStopStorageService()
         {
             var result = ServiceStopResult.Failed;
 
             try
             {
-                var serviceController = new ServiceController(_storagementServiceName);
+                var serviceController = new ServiceController(_storageServiceName);
 
                 if (serviceController != null)
                 {
@@ -137,7 +137,7 @@ namespace RenlaRio.Utils
                 {
                     result = ServiceStopResult.ControllerError;
                     Log.Logger.Error("serviceController"
-                                                .ArgumentNullLog("WindowsServiceHelper", "TryStopSearchService"));
+                                                .ArgumentNullLog("WindowsServiceHelper", "TryStopStorageService"));
                 }
 
                 serviceController.Close();
@@ -145,7 +145,7 @@ namespace RenlaRio.Utils
             }
             catch (Exception ex)
             {
-                Log.Logger.Error(ex.FormatToLog("WindowsServiceHelper", "TryStopStoragementService"));
+                Log.Logger.Error(ex.FormatToLog("WindowsServiceHelper", "TryStopStorageService"));
             }
 
             return result;
@@ -171,11 +171,11 @@ namespace RenlaRio.Utils
             return result;
         }
 
-        public static ServiceDisableResult TryEnableStoragementService()
+        public static ServiceDisableResult TryEnableStorageService()
         {
             var result = ServiceDisableResult.Failed;
 
-            var startInfo = TryGetProcessStartInfo(_storagementServiceName, ServiceStartMode.Automatic);
+            var startInfo = TryGetProcessStartInfo(_storageServiceName, ServiceStartMode.Automatic);
             if (startInfo != null)
             {
                 result = TryRunProcessStartInfo(startInfo);
@@ -207,7 +207,7 @@ namespace RenlaRio.Utils
                 {
                     result = ServiceStopResult.ControllerError;
                     Log.Logger.Error("serviceController"
-                                                .ArgumentNullLog("WindowsServiceHelper", "TryStopSearchService"));
+                                                .ArgumentNullLog("WindowsServiceHelper", "TryStartSearchService"));
                 }
 
                 serviceController.Close();
@@ -215,18 +215,18 @@ namespace RenlaRio.Utils
             }
             catch (Exception ex)
             {
-                Log.Logger.Error(ex.FormatToLog("WindowsServiceHelper", "TryStopSearchService"));
+                Log.Logger.Error(ex.FormatToLog("WindowsServiceHelper", "TryStartSearchService"));
             }
 
             return result;
         }
-        public static ServiceStopResult TryStartStoragementService()
+        public static ServiceStopResult TryStartStorageService()
         {
             var result = ServiceStopResult.Failed;
 
             try
             {
-                var serviceController = new ServiceController(_storagementServiceName);
+                var serviceController = new ServiceController(_storageServiceName);
 
                 if (serviceController != null)
                 {
@@ -236,7 +236,7 @@ namespace RenlaRio.Utils
                 {
                     result = ServiceStopResult.ControllerError;
                     Log.Logger.Error("serviceController"
-                                                .ArgumentNullLog("WindowsServiceHelper", "TryStopSearchService"));
+                                                .ArgumentNullLog("WindowsServiceHelper", "TryStartStorageService"));
                 }
 
                 serviceController.Close();
@@ -244,7 +244,7 @@ namespace RenlaRio.Utils
             }
             catch (Exception ex)
             {
-                Log.Logger.Error(ex.FormatToLog("WindowsServiceHelper", "TryStopStoragementService"));
+                Log.Logger.Error(ex.FormatToLog("WindowsServiceHelper", "TryStartStorageService"));
             }
 
             return result;
