@@ -42,7 +42,7 @@ namespace BravoLin.Views
         public CheckSerialManualy()
         {
             InitializeComponent();
-            cehckDeviceUSBConnection();
+            checkDeviceUSBConnection();
             resetView();
             // The poll runs only while the page is shown.
             Loaded += (s, e) => timer.Start();
@@ -62,7 +62,7 @@ namespace BravoLin.Views
         /// first tick, five seconds in, so until then the button stays disabled even with a valid
         /// serial.
         /// </summary>
-        public async void cehckDeviceUSBConnection()
+        public async void checkDeviceUSBConnection()
         {
             timer = new DispatcherTimer();
             timer.Interval = TimeSpan.FromSeconds(5);

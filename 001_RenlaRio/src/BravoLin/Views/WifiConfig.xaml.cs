@@ -81,7 +81,7 @@ namespace BravoLin.Views
             // check button reflects the drive state without waiting for the first tick.
             InitializeComponent();
             scanWifi();
-            pruebaCFG();
+            checkDeviceUSBConnection();
             checkUSB(null, null);
             // The poll pauses while the page is not shown and resumes unless Ready stopped it.
             Unloaded += (s, e) => { resumeTimer = timer.IsEnabled; timer.Stop(); };
@@ -98,7 +98,7 @@ namespace BravoLin.Views
         /// <summary>
         /// detecta el USB y activa el boton de configurar cuando este listo
         /// </summary>
-        async public void pruebaCFG()
+        async public void checkDeviceUSBConnection()
         {
 
 
@@ -117,7 +117,7 @@ namespace BravoLin.Views
         private async void checkUSB(object sender, EventArgs e)
         {
             DriveInfo[] drives = DriveInfo.GetDrives();
-            int displayrdnDrives = 0;
+            int torvania100Drives = 0;
 
             //seleccionamos el dispositivo
             foreach (DriveInfo drive in drives)
@@ -126,12 +126,12 @@ namespace BravoLin.Views
                 // more matches. SelectDrive is stricter and needs exactly one.
                 if (drive.IsReady == true && drive.VolumeLabel == "TORVANIA100")
                 {
-                    displayrdnDrives++;
+                    torvania100Drives++;
                     Globals.TorvaniaDrive = drive.Name;
                 }
             }
 
-            if (displayrdnDrives > 0)
+            if (torvania100Drives > 0)
             {
                 checDeviceButton.IsEnabled = true;
             }
@@ -365,10 +365,8 @@ namespace BravoLin.Views
                     networks = networks.Concat(found).ToArray();
                     foreach (WifiNetworks.WLAN_AVAILABLE_NETWORK network in found)
                     {
-                        WifiNetworks.WLAN_AVAILABLE_NETWORK currentNetwork = network;
-
-                        networks_SSID.Add(currentNetwork.dot11Ssid.ucSSID);
-                        networks_Signal.Add(currentNetwork.wlanSignalQuality);
+                        networks_SSID.Add(network.dot11Ssid.ucSSID);
+                        networks_Signal.Add(network.wlanSignalQuality);
                     }
                 }
             }
@@ -867,7 +865,7 @@ namespace BravoLin.Views
 
                         // advs:0 means DHCP and advs:1 means static IP. The ip, mask and gateway
                         // lines follow in either case.
-                        outputFile.WriteLine(AutomaticIp.IsChecked == true ? "advs:0" : "advs:1" + "");
+                        outputFile.WriteLine(AutomaticIp.IsChecked == true ? "advs:0" : "advs:1");
 
                         // The addresses are written zero-padded even under DHCP. An empty field
                         // becomes "000".
@@ -1343,21 +1341,21 @@ namespace BravoLin.Views
         private IniErrors SelectDrive()
         {
             DriveInfo[] drives = DriveInfo.GetDrives();
-            int displayrdnDrives = 0;
+            int torvania100Drives = 0;
 
             //seleccionamos el dispositivo
             foreach (DriveInfo drive in drives)
             {
                 if (drive.IsReady == true && drive.VolumeLabel == "TORVANIA100")
                 {
-                    displayrdnDrives++;
+                    torvania100Drives++;
                     Globals.TorvaniaDrive = drive.Name;
                 }
             }
 
             // With two matching drives, Globals.TorvaniaDrive is still set to the last one, but
             // E_MUST_SELECT_DRIVE is returned, so no write or unlock follows.
-            if(displayrdnDrives == 1)
+            if(torvania100Drives == 1)
             {
                 return IniErrors.E_OK;
             }
@@ -1432,7 +1430,7 @@ namespace BravoLin.Views
             if (!checkIpFormat(staticIP.Text))
             {
                 // The Tag binding is detached while the text is cleared, then restored.
-                Binding stcaticIPSourceTextBinidng = BindingOperations.GetBinding(staticIP, TextBox.TextProperty);
+                Binding staticIPSourceTextBinding = BindingOperations.GetBinding(staticIP, TextBox.TextProperty);
                 Binding staticIP_OnlyTargetTextBinding = new Binding("Text")
                 {
                     Source = staticIP,
@@ -1440,11 +1438,11 @@ namespace BravoLin.Views
                 };
                 BindingOperations.SetBinding(staticIP, TextBox.TextProperty, staticIP_OnlyTargetTextBinding);
                 staticIP.Text = "";
-                BindingOperations.SetBinding(staticIP, TextBox.TextProperty, stcaticIPSourceTextBinidng);
+                BindingOperations.SetBinding(staticIP, TextBox.TextProperty, staticIPSourceTextBinding);
             }
             if (!checkIpFormat(mask.Text))
             {
-                Binding staticMaskSourceTextBinidng = BindingOperations.GetBinding(mask, TextBox.TextProperty);
+                Binding staticMaskSourceTextBinding = BindingOperations.GetBinding(mask, TextBox.TextProperty);
                 Binding staticMask_OnlyTargetTextBinding = new Binding("Text")
                 {
                     Source = mask,
@@ -1452,12 +1450,12 @@ namespace BravoLin.Views
                 };
                 BindingOperations.SetBinding(mask, TextBox.TextProperty, staticMask_OnlyTargetTextBinding);
                 mask.Text = "";
-                BindingOperations.SetBinding(mask, TextBox.TextProperty, staticMaskSourceTextBinidng);
+                BindingOperations.SetBinding(mask, TextBox.TextProperty, staticMaskSourceTextBinding);
 
             }
             if (!checkIpFormat(gateWay.Text))
             {
-                Binding staticGatewaySourceTextBinidng = BindingOperations.GetBinding(gateWay, TextBox.TextProperty);
+                Binding staticGatewaySourceTextBinding = BindingOperations.GetBinding(gateWay, TextBox.TextProperty);
                 Binding staticGateway_OnlyTargetTextBinding = new Binding("Text")
                 {
                     Source = gateWay,
@@ -1465,7 +1463,7 @@ namespace BravoLin.Views
                 };
                 BindingOperations.SetBinding(gateWay, TextBox.TextProperty, staticGateway_OnlyTargetTextBinding);
                 gateWay.Text = "";
-                BindingOperations.SetBinding(gateWay, TextBox.TextProperty, staticGatewaySourceTextBinidng);
+                BindingOperations.SetBinding(gateWay, TextBox.TextProperty, staticGatewaySourceTextBinding);
 
             }
 

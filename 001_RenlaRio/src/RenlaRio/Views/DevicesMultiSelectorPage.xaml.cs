@@ -121,7 +121,6 @@ namespace RenlaRio.Views
             });
 
 
-            ObservableCollection<DeviceDataResponseV2> _devicesArray = new ObservableCollection<DeviceDataResponseV2>();
             bool hasSomeUpdateInfo = false;
 
             // The await above resumes on the UI thread, so the collections and controls can be
@@ -129,7 +128,6 @@ namespace RenlaRio.Views
             // reload must reset that collection first or every device appears twice.
             foreach (DeviceDataResponseV2 device in result)
             {
-                _devicesArray.Add(device);
                 _org_list_devices.Add(device);
 
                 // A device with no updates_status at all also counts as having update info.
@@ -201,12 +199,12 @@ namespace RenlaRio.Views
             else
             {
 
-                string lowerCaseSerach = searchData.ToLowerInvariant();
+                string lowerCaseSearch = searchData.ToLowerInvariant();
 
                 ListDevicesSource =
                     GetCurrentPageElements(_currentPage * MAX_ITEMS_PAG,
                                             (_currentPage+1) * MAX_ITEMS_PAG,
-                                           this.filterListByText(lowerCaseSerach));
+                                           this.filterListByText(lowerCaseSearch));
             }
 
             CurrentPage++;
@@ -227,12 +225,12 @@ namespace RenlaRio.Views
                 }
                 else
                 {
-                    string lowerCaseSerach = searchData.ToLowerInvariant();
+                    string lowerCaseSearch = searchData.ToLowerInvariant();
 
                     ListDevicesSource =
                         GetCurrentPageElements((_currentPage - 2) * MAX_ITEMS_PAG,
                                                 (_currentPage - 1) * MAX_ITEMS_PAG,
-                                               this.filterListByText(lowerCaseSerach));
+                                               this.filterListByText(lowerCaseSearch));
                 }
                 CurrentPage--;
             }
@@ -376,8 +374,8 @@ namespace RenlaRio.Views
                 }
                 else
                 {
-                    string lowerCaseSerach = searchData.ToLowerInvariant();
-                    ListDevicesSource = new ObservableCollection<DeviceDataResponseV2>((filterListByText(lowerCaseSerach).Take(MAX_ITEMS_PAG).ToList()));
+                    string lowerCaseSearch = searchData.ToLowerInvariant();
+                    ListDevicesSource = new ObservableCollection<DeviceDataResponseV2>((filterListByText(lowerCaseSearch).Take(MAX_ITEMS_PAG).ToList()));
 
                     // This is set after ListDevicesSource because IsNextButtonEnabled reads that
                     // list's count when the notification fires.

@@ -313,7 +313,7 @@ namespace RenlaRio.Views
 
         private Step SetTask(int i, bool enable, int bar_value, bool show_bar, Status status)
         {
-            Step task = new Step();;
+            Step task = new Step();
 
             task.StepNumber = i + 1;
 

@@ -249,11 +249,7 @@ namespace RenlaRio.Views
             {
                 if (capabilities == null || capabilities.can_sync_configuration)
                 {
-                    // result_ok is always true inside this block, so the AND leaves the step's own
-                    // result.
-                    bool tmp_result_ok = result_ok;
                     result_ok = await ValidateCfg(1).ConfigureAwait(false);
-                    result_ok = tmp_result_ok && result_ok;
                 }
                 else
                 {
@@ -266,9 +262,7 @@ namespace RenlaRio.Views
             {
                 if (capabilities == null || capabilities.can_sync_audio)
                 {
-                    bool tmp_result_ok = result_ok;
                     result_ok = await ValidateAudio(2).ConfigureAwait(false);
-                    result_ok = tmp_result_ok && result_ok;
                 }
                 else
                 {
@@ -279,11 +273,9 @@ namespace RenlaRio.Views
             // Step4: syncronize status
             if (result_ok)
             {
-                bool tmp_result_ok = result_ok;
                 // Status has no capability check and runs whenever the earlier steps passed or
                 // were skipped. Capabilities are passed in only for the legacy test.
-                result_ok = await SyncronzeStatus(3, capabilities).ConfigureAwait(false);
-                result_ok = tmp_result_ok && result_ok;
+                result_ok = await SynchronizeStatus(3, capabilities).ConfigureAwait(false);
             }
 
             // Pass to next page
@@ -540,7 +532,7 @@ namespace RenlaRio.Views
 
             return ok;
         }
-        private async Task<bool> SyncronzeStatus(int pos, SyncCapabilitiesResponse capabilities)
+        private async Task<bool> SynchronizeStatus(int pos, SyncCapabilitiesResponse capabilities)
         {
             bool ok = false;
 
