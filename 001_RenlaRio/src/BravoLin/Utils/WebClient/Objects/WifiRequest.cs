@@ -9,13 +9,11 @@ namespace BravoLin.Utils.WebClient.Objects
     {
         public static WifiRequest GetWifiDataRequest(string ssid, string mac)
         {
-            WifiRequest aux = new WifiRequest
+            return new WifiRequest
             {
                 Ssid = ssid,
                 Mac = mac
             };
-
-            return aux;
         }
 
         [JsonProperty("ssid")]

@@ -10,14 +10,12 @@ namespace BravoLin.Utils.WebClient.Objects.Requests
         /// </summary>
         public static CheckCFGRequest GetcfgCheckDataRequest(byte[] data, string serial)
         {
-            CheckCFGRequest aux = new CheckCFGRequest
+            return new CheckCFGRequest
             {
                 CFG = data,
                 Serial = serial,
                 Configuration = ""
             };
-
-            return aux;
         }
 
         [JsonProperty("data")]
