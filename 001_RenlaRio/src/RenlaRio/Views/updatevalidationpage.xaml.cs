@@ -134,7 +134,7 @@ namespace RenlaRio.Views
 
             list_steps = new ObservableCollection<Step>();
             // first step are in progress
-            list_steps.Add(SetTask(0, true, 0, false, Status.INPROGRESS));
+            list_steps.Add(SetTask((int)StepsNums.VALID_SOFT, true, 0, false, Status.INPROGRESS));
 
             // the rest are waiting
             for (int i = 1; i < tasks_str.Count; i++)
@@ -235,12 +235,12 @@ namespace RenlaRio.Views
 
             if (capabilities == null || capabilities.can_sync_software)
             {
-                result_ok = await ValidateSoftware(0).ConfigureAwait(false);
+                result_ok = await ValidateSoftware((int)StepsNums.VALID_SOFT).ConfigureAwait(false);
             }
             else
             {
                 // A skipped step counts as success, so the later steps still run.
-                MarkStepAsSkipped(0); 
+                MarkStepAsSkipped((int)StepsNums.VALID_SOFT); 
                 result_ok = true;
             }
 
@@ -249,11 +249,11 @@ namespace RenlaRio.Views
             {
                 if (capabilities == null || capabilities.can_sync_configuration)
                 {
-                    result_ok = await ValidateCfg(1).ConfigureAwait(false);
+                    result_ok = await ValidateCfg((int)StepsNums.VALID_CFG).ConfigureAwait(false);
                 }
                 else
                 {
-                    MarkStepAsSkipped(1); 
+                    MarkStepAsSkipped((int)StepsNums.VALID_CFG); 
                 }
             }
 
@@ -262,11 +262,11 @@ namespace RenlaRio.Views
             {
                 if (capabilities == null || capabilities.can_sync_audio)
                 {
-                    result_ok = await ValidateAudio(2).ConfigureAwait(false);
+                    result_ok = await ValidateAudio((int)StepsNums.VALID_AUDIOS).ConfigureAwait(false);
                 }
                 else
                 {
-                    MarkStepAsSkipped(2);
+                    MarkStepAsSkipped((int)StepsNums.VALID_AUDIOS);
                 }
             }
 
@@ -275,7 +275,7 @@ namespace RenlaRio.Views
             {
                 // Status has no capability check and runs whenever the earlier steps passed or
                 // were skipped. Capabilities are passed in only for the legacy test.
-                result_ok = await SynchronizeStatus(3, capabilities).ConfigureAwait(false);
+                result_ok = await SynchronizeStatus((int)StepsNums.VALID_STATUS, capabilities).ConfigureAwait(false);
             }
 
             // Pass to next page
