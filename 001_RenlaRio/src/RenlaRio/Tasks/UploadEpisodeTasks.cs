@@ -139,8 +139,8 @@ namespace RenlaRio.Tasks
 				{
 					return;
 				}
-				string[] werFiles = Directory.GetFiles(searchFolder, "*.WEE");
-				foreach (string file in werFiles)
+				string[] weeFiles = Directory.GetFiles(searchFolder, "*.WEE");
+				foreach (string file in weeFiles)
 				{
 					try
 					{
